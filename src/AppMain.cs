@@ -41,7 +41,7 @@ namespace ShredIM3
 
             // With no /o option, outputs go next to the input file.
             if (String.IsNullOrWhiteSpace(OutDir)) {
-                OutDir = Path.GetDirectoryName(IM3FileSpec);
+                OutDir = Path.GetDirectoryName(Path.GetFullPath(IM3FileSpec));
             }
 
             if (!Directory.Exists(OutDir)) {
@@ -166,8 +166,7 @@ namespace ShredIM3
 
             while (cbInBuf > 0) {
                 long iFound = findBytePattern(inBuf, fdd.fieldName);
-                // A match at index 0 is treated as not found and scanning continues.
-                if (iFound > 0) {
+                if (iFound >= 0) {
                     fdd.fpData = iFound + iin_base;
                     break;
                 }
