@@ -67,10 +67,10 @@ namespace ShredIM3.Tests
             }
         }
 
-        static void assertExtracted(string _dir, string _name, long _fpData, byte[] _pixels, int _sizeC = 2)
+        static void assertExtracted(string _dir, string _name, long _fpData, byte[] _pixels)
         {
             Assert.Equal(
-                new[] { "fpData\t" + _fpData, "cbImage\t" + _pixels.Length, "sizeX\t3", "sizeY\t2", "sizeC\t" + _sizeC },
+                new[] { "fpData\t" + _fpData, "cbImage\t" + _pixels.Length, "sizeX\t3", "sizeY\t2", "sizeC\t" + _pixels.Length / 12 },
                 File.ReadAllLines(Path.Combine(_dir, _name + ".imm")));
             Assert.Equal(_pixels, File.ReadAllBytes(Path.Combine(_dir, _name + ".raw")));
         }
@@ -128,7 +128,7 @@ namespace ShredIM3.Tests
 
             run(m_dir, Path.Combine(m_dir, "x.im3"));
 
-            assertExtracted(m_dir, "x", _fpData, _pixels, 100000);
+            assertExtracted(m_dir, "x", _fpData, _pixels);
         }
 
         [Theory]
@@ -146,16 +146,15 @@ namespace ShredIM3.Tests
         }
 
         [Theory]
-        [InlineData("Output directory does not exist", 10, "/o", "missing")]
-        // A negative _cbHeader writes a file with no "Data" in it.
-        [InlineData("Cannot find pattern in file", -1)]
-        [InlineData("Error extracting image data from x.im3: 5/24 bytes copied", 10)]
-        public void ReportsErrors(string _expected, int _cbHeader, params string[] _options)
+        [InlineData("Output directory does not exist", true, "/o", "missing")]
+        [InlineData("Cannot find pattern in file", false)]
+        [InlineData("Error extracting image data from x.im3: 5/24 bytes copied", true)]
+        public void ReportsErrors(string _expected, bool _hasData, params string[] _options)
         {
-            if (_cbHeader < 0) {
-                File.WriteAllBytes(Path.Combine(m_dir, "x.im3"), new byte[100]);
+            if (_hasData) {
+                writeIM3(Path.Combine(m_dir, "x.im3"), 10, _cbPixels: 5);
             } else {
-                writeIM3(Path.Combine(m_dir, "x.im3"), _cbHeader, _cbPixels: 5);
+                File.WriteAllBytes(Path.Combine(m_dir, "x.im3"), new byte[100]);
             }
 
             var (_output, _exitCode) = run(m_dir, new[] { "x.im3" }.Concat(_options).ToArray());
