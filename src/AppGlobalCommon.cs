@@ -33,7 +33,7 @@ namespace ShredIM3
                 _sAbortMsg += Environment.NewLine + _detail;
             }
 
-            U.CDPrint(_sAbortMsg);
+            U.CDPrint("{0}", _sAbortMsg);
             Environment.Exit(_exitCode);
         }
 

@@ -37,7 +37,7 @@ namespace ShredIM3
         {
             m_fsIM3 = File.OpenRead(IM3FileSpec);
             m_brIM3 = new BinaryReader(m_fsIM3);
-            U.CDPrint("Opened file: " + IM3FileSpec);
+            U.CDPrint("Opened file: {0}", IM3FileSpec);
 
             // With no /o option, outputs go next to the input file.
             if (String.IsNullOrWhiteSpace(OutDir)) {
