@@ -117,17 +117,17 @@ namespace ShredIM3
                 bad[c] = ptLen;
             }
 
-            long laPatternIndex = ptLen - 1;
+            long lastPatternIndex = ptLen - 1;
 
             // The last pattern byte is left out, so a repeated byte keeps its rightmost earlier
             // position. For "Data" this gives 'D'=3, 'a'=1 (second a), 't'=1.
-            for (long i = 0; i < laPatternIndex; i++) {
-                bad[pattern[i]] = laPatternIndex - i;
+            for (long i = 0; i < lastPatternIndex; i++) {
+                bad[pattern[i]] = lastPatternIndex - i;
             }
 
             long fsIndex;
             for (fsIndex = 0;  fsIndex <= fsLen - ptLen;  ) {
-                for (long si = laPatternIndex;  buf[fsIndex + si] == pattern[si];  si--) {
+                for (long si = lastPatternIndex;  buf[fsIndex + si] == pattern[si];  si--) {
                     if (si == 0) {
                         return fsIndex;
                     }
@@ -135,7 +135,7 @@ namespace ShredIM3
 
                 // Shift by the table entry for the buffer byte under the pattern's last position,
                 // matched or not.
-                fsIndex += bad[buf[fsIndex + laPatternIndex]];
+                fsIndex += bad[buf[fsIndex + lastPatternIndex]];
             }
 
             return -1;
