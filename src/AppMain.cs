@@ -102,10 +102,10 @@ namespace ShredIM3
                 throw new ArgumentNullException("pattern");
             }
 
-            long fsLen = buf.LongLength;
+            long bufLen = buf.LongLength;
             long ptLen = pattern.LongLength;
 
-            if (fsLen == 0 || ptLen == 0 || ptLen > fsLen) {
+            if (bufLen == 0 || ptLen == 0 || ptLen > bufLen) {
                 return -1;
             }
 
@@ -125,17 +125,17 @@ namespace ShredIM3
                 bad[pattern[i]] = lastPatternIndex - i;
             }
 
-            long fsIndex;
-            for (fsIndex = 0;  fsIndex <= fsLen - ptLen;  ) {
-                for (long si = lastPatternIndex;  buf[fsIndex + si] == pattern[si];  si--) {
+            long bufIndex;
+            for (bufIndex = 0;  bufIndex <= bufLen - ptLen;  ) {
+                for (long si = lastPatternIndex;  buf[bufIndex + si] == pattern[si];  si--) {
                     if (si == 0) {
-                        return fsIndex;
+                        return bufIndex;
                     }
                 }
 
                 // Shift by the table entry for the buffer byte under the pattern's last position,
                 // matched or not.
-                fsIndex += bad[buf[fsIndex + lastPatternIndex]];
+                bufIndex += bad[buf[bufIndex + lastPatternIndex]];
             }
 
             return -1;
