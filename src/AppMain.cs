@@ -152,7 +152,7 @@ namespace ShredIM3
             const int cbBufTail = 0x4000;
 
             // 1 MiB plus 16 KiB (0x4000): the extra holds the carried-over tail.
-            byte[] inBuf = new byte[cbBuf * 1 + 1024 * 16];
+            byte[] inBuf = new byte[cbBuf + cbBufTail];
             long iin_base = 0;
 
             int cbInBuf = m_brIM3.Read(inBuf, 0, inBuf.Length);
