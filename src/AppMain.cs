@@ -199,7 +199,7 @@ namespace ShredIM3
 
             // Read first int32 of Data: varies, so skip.
 
-            int _magic = m_brIM3.ReadInt32();
+            m_brIM3.ReadInt32();
 
             // Seek forward 8 bytes.
 
