@@ -120,7 +120,7 @@ namespace ShredIM3
             long lastPatternIndex = ptLen - 1;
 
             // The last pattern byte is left out, so a repeated byte keeps its rightmost earlier
-            // position. For "Data" this gives 'D'=3, 'a'=1 (second a), 't'=1.
+            // position. For "Data" this gives 'D'=3, 'a'=2 (first a), 't'=1.
             for (long i = 0; i < lastPatternIndex; i++) {
                 bad[pattern[i]] = lastPatternIndex - i;
             }
